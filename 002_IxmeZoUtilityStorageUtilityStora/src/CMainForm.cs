@@ -632,8 +632,8 @@ namespace IxmeZo.Utility.StorageUtility.StorageInitializer
 				// This flag makes a rejected login exit instead of offering the login dialog
 				// again.
 				m_cmdCredentials = true;
-				m_userCredentials = new UserCredentials(argArray[5], argArray[6], argArray[7], true);
-				m_localCredentials = new NetworkCredential(argArray[5], argArray[6], argArray[7]);
+				m_userCredentials = new UserCredentials(argArray[2], argArray[3], argArray[4], true);
+				m_localCredentials = new NetworkCredential(argArray[2], argArray[3], argArray[4]);
 			}
 			else 
 			{
