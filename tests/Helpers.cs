@@ -1,0 +1,89 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Xunit;
+
+// The programs share the registry and the windowing thread: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+	/// <summary>
+	/// Each test starts from a registry (MONO_REGISTRY_PATH, a temporary folder) that holds none
+	/// of the programs' keys.
+	/// </summary>
+	public abstract class RegistryTest
+	{
+		protected const string IxmeZoKey = @"Software\IxmeZo Group";
+		protected const string FtpdKey = @"System\CurrentControlSet\Services\ftpd";
+
+		protected RegistryTest()
+		{
+			Registry.LocalMachine.DeleteSubKeyTree(IxmeZoKey, false);
+			Registry.LocalMachine.DeleteSubKeyTree(FtpdKey, false);
+		}
+
+		protected static object Read(string key, string value)
+		{
+			using (RegistryKey k = Registry.LocalMachine.OpenSubKey(key))
+				return k == null ? null : k.GetValue(value);
+		}
+
+		protected static void Write(string key, string value, object data)
+		{
+			using (RegistryKey k = Registry.LocalMachine.CreateSubKey(key))
+				k.SetValue(value, data);
+		}
+
+		protected static T Find<T>(Control form, string name) where T : Control
+		{
+			return (T)form.Controls.Find(name, true)[0];
+		}
+
+		/// <summary>
+		/// Raises an event of a control the way Windows Forms does, through its On... method.
+		/// </summary>
+		protected static void Raise(Control control, string onMethod)
+		{
+			typeof(Control).GetMethod(onMethod, BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(EventArgs) }, null)
+				.Invoke(control, new object[] { EventArgs.Empty });
+		}
+	}
+
+	/// <summary>
+	/// Answers the message boxes shown on this thread while it is alive, in order, and records
+	/// their captions; a box beyond the given answers gets its first button.
+	/// </summary>
+	public sealed class MessageBoxes : IDisposable
+	{
+		private readonly Queue<DialogResult> answers;
+		private readonly Timer timer = new Timer { Interval = 50 };
+		public readonly List<string> Captions = new List<string>();
+		public readonly List<string> Texts = new List<string>();
+
+		public MessageBoxes(params DialogResult[] answers)
+		{
+			this.answers = new Queue<DialogResult>(answers);
+			timer.Tick += delegate
+			{
+				foreach (Form form in Application.OpenForms)
+				{
+					if (form.GetType().Name != "MessageBoxForm" || !form.Visible || form.DialogResult != DialogResult.None)
+						continue;
+					Captions.Add(form.Text);
+					Texts.Add((string)form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form));
+					form.DialogResult = this.answers.Count > 0 ? this.answers.Dequeue() : DialogResult.OK;
+					break;
+				}
+			};
+			timer.Start();
+		}
+
+		public void Dispose()
+		{
+			timer.Dispose();
+		}
+	}
+}
