@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Windows.Forms;
 using K2CentralConfig;
 using Microsoft.Win32;
@@ -157,6 +158,43 @@ namespace Tests
 			ClickOk();
 			Assert.Equal(0, Read(StreamingKey + @"\MXF", "377M"));
 			Assert.Equal(1, Read(StreamingKey + @"\MXF", "ARD"));
+		}
+
+		[Fact]
+		public void AChangedTimeoutRestartsTheFtpServiceThroughWmi()
+		{
+			Write(FtpdKey, "ImagePath", @"C:\Program Files\ftpd.exe");
+			Write(FtpdKey, "State", "Running");
+			Open();
+			Find<TextBox>(form, "socketTimeout").Text = "120";
+			using (MessageBoxes boxes = new MessageBoxes(DialogResult.Yes))
+			{
+				Find<Button>(form, "applyBtn").PerformClick();
+				Assert.Equal(new[] { "FTP service needs to be restarted" }, boxes.Captions);
+			}
+			Assert.Equal(120, Read(FtpdKey, "FtpSocketTimeoutSec"));
+			Assert.Equal("Running", Read(FtpdKey, "State"));
+		}
+
+		[Fact]
+		public void SwitchingReferenceMoviesOnStoresItAndRunsTheRebootCommand()
+		{
+			string log = Path.GetTempFileName();
+			Environment.SetEnvironmentVariable("SHUTDOWN_LOG", log);
+			// The reboot command found first on PATH is the stand-in built beside the tests.
+			Environment.SetEnvironmentVariable("PATH", AppDomain.CurrentDomain.BaseDirectory + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+			Write(IxmeZoKey + @"\MAN", "ReferenceFileType", 0);
+			Open();
+			Find<RadioButton>(form, "refRadioButton2").Checked = true;
+			using (MessageBoxes boxes = new MessageBoxes(DialogResult.Yes, DialogResult.Yes))
+			{
+				Find<Button>(form, "applyBtn").PerformClick();
+				Assert.Equal(new[] { "K2 Central system needs to be restarted", "Reboot confirmation" }, boxes.Captions);
+			}
+			Assert.Equal(1, Read(IxmeZoKey + @"\MAN", "ReferenceFileType"));
+			for (int i = 0; i < 100 && new FileInfo(log).Length == 0; i++)
+				System.Threading.Thread.Sleep(100);
+			Assert.EndsWith("shutdown.exe -r -t 0", File.ReadAllText(log).Trim());
 		}
 
 		[Fact]

@@ -17,12 +17,13 @@ namespace Tests
 	public abstract class RegistryTest
 	{
 		protected const string IxmeZoKey = @"Software\IxmeZo Group";
-		protected const string FtpdKey = @"System\CurrentControlSet\Services\ftpd";
+		protected const string ServicesKey = @"SYSTEM\CurrentControlSet\Services";
+		protected const string FtpdKey = ServicesKey + @"\ftpd";
 
 		protected RegistryTest()
 		{
 			Registry.LocalMachine.DeleteSubKeyTree(IxmeZoKey, false);
-			Registry.LocalMachine.DeleteSubKeyTree(FtpdKey, false);
+			Registry.LocalMachine.DeleteSubKeyTree(@"SYSTEM\CurrentControlSet", false);
 		}
 
 		protected static object Read(string key, string value)
