@@ -18,8 +18,8 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrvInterfaces
 	}
 
 	/// <summary>
-	/// The storage manager, served at tcp://server:port/StorageMgr. Every call but Login expects
-	/// the caller's UserCredentials in the call context.
+	/// The storage manager, served at tcp://server:port/StorageMgr. Login checks the
+	/// UserCredentials in the caller's call context.
 	/// </summary>
 	public interface IStorageMgr
 	{

@@ -105,20 +105,21 @@ namespace System.Management
 
 		#region Win32_Service
 		/// <summary>
-		/// A service started as a program is Running only while that program lives.
+		/// A service started as a program is stopped once that program has ended.
 		/// </summary>
 		private static string ServiceState(RegistryKey key)
 		{
 			string state = (string)key.GetValue("State", "Stopped");
 			object processId = key.GetValue("ProcessId");
-			if (state == "Running" && processId != null && ProcessById((int)processId) == null)
+			if (processId != null && ProcessById((int)processId) == null)
 				return "Stopped";
 			return state;
 		}
 
 		/// <summary>
 		/// Where ImagePath names a program that exists here, it is started with the rest of the
-		/// line as its arguments.
+		/// line as its arguments, and the service is "Start Pending" until that program sets its
+		/// State to "Running", as a service reports itself started.
 		/// </summary>
 		private static uint StartService(string name)
 		{
@@ -139,9 +140,9 @@ namespace System.Management
 					arguments = end < 0 ? "" : imagePath.Substring(end + 1);
 				}
 				key.DeleteValue("ProcessId", false);
+				key.SetValue("State", File.Exists(program) ? "Start Pending" : "Running");
 				if (File.Exists(program))
 					key.SetValue("ProcessId", Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false }).Id);
-				key.SetValue("State", "Running");
 			}
 			return 0;
 		}
