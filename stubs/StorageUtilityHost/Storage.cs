@@ -98,18 +98,24 @@ namespace StorageUtilityHost
 		}
 	}
 
-	public class StorageMgr : MarshalByRefObject, IStorageMgr2
+	/// <summary>
+	/// A served object lives as long as the host.
+	/// </summary>
+	public abstract class Served : MarshalByRefObject
+	{
+		public override object InitializeLifetimeService()
+		{
+			return null;
+		}
+	}
+
+	public class StorageMgr : Served, IStorageMgr2
 	{
 		private readonly Storage storage;
 
 		public StorageMgr(Storage storage)
 		{
 			this.storage = storage;
-		}
-
-		public override object InitializeLifetimeService()
-		{
-			return null;
 		}
 
 		/// <summary>
@@ -172,18 +178,13 @@ namespace StorageUtilityHost
 		}
 	}
 
-	public class FileSystemMgr : MarshalByRefObject, IFileSystemMgr2
+	public class FileSystemMgr : Served, IFileSystemMgr2
 	{
 		private readonly Storage storage;
 
 		public FileSystemMgr(Storage storage)
 		{
 			this.storage = storage;
-		}
-
-		public override object InitializeLifetimeService()
-		{
-			return null;
 		}
 
 		public int GetSystemType()
@@ -256,7 +257,7 @@ namespace StorageUtilityHost
 	/// <summary>
 	/// Writes timestamped lines with their source to the console, or to the log file given.
 	/// </summary>
-	public class Logger : MarshalByRefObject, ILogger
+	public class Logger : Served, ILogger
 	{
 		private readonly string logFile;
 		private string source = "";
@@ -264,11 +265,6 @@ namespace StorageUtilityHost
 		public Logger(string logFile)
 		{
 			this.logFile = logFile;
-		}
-
-		public override object InitializeLifetimeService()
-		{
-			return null;
 		}
 
 		public void SetSource(string source)

@@ -3,6 +3,7 @@ using System.IO;
 using System.Windows.Forms;
 using K2CentralConfig;
 using Microsoft.Win32;
+using Driver;
 using Xunit;
 
 namespace Tests

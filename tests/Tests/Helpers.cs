@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -50,41 +49,6 @@ namespace Tests
 		{
 			typeof(Control).GetMethod(onMethod, BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(EventArgs) }, null)
 				.Invoke(control, new object[] { EventArgs.Empty });
-		}
-	}
-
-	/// <summary>
-	/// Answers the message boxes shown on this thread while it is alive, in order, and records
-	/// their captions; a box beyond the given answers gets its first button.
-	/// </summary>
-	public sealed class MessageBoxes : IDisposable
-	{
-		private readonly Queue<DialogResult> answers;
-		private readonly Timer timer = new Timer { Interval = 50 };
-		public readonly List<string> Captions = new List<string>();
-		public readonly List<string> Texts = new List<string>();
-
-		public MessageBoxes(params DialogResult[] answers)
-		{
-			this.answers = new Queue<DialogResult>(answers);
-			timer.Tick += delegate
-			{
-				foreach (Form form in Application.OpenForms)
-				{
-					if (form.GetType().Name != "MessageBoxForm" || !form.Visible || form.DialogResult != DialogResult.None)
-						continue;
-					Captions.Add(form.Text);
-					Texts.Add((string)form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form));
-					form.DialogResult = this.answers.Count > 0 ? this.answers.Dequeue() : DialogResult.OK;
-					break;
-				}
-			};
-			timer.Start();
-		}
-
-		public void Dispose()
-		{
-			timer.Dispose();
 		}
 	}
 }
