@@ -1,6 +1,8 @@
 using System;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.Windows.Forms;
+using IxmeZo.Utility.StorageUtility.StorageInitializer;
 using Microsoft.Win32;
 using Xunit;
 
@@ -49,6 +51,17 @@ namespace Tests
 		{
 			typeof(Control).GetMethod(onMethod, BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(EventArgs) }, null)
 				.Invoke(control, new object[] { EventArgs.Empty });
+		}
+	}
+
+	public static class Loggers
+	{
+		/// <summary>
+		/// A logger that was never connected to a storage manager: it logs nothing.
+		/// </summary>
+		public static CLogger Unconnected()
+		{
+			return (CLogger)FormatterServices.GetUninitializedObject(typeof(CLogger));
 		}
 	}
 }

@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Runtime.Serialization;
 using System.Windows.Forms;
 using IxmeZo.Utility.StorageUtility.StorageInitializer;
 using Xunit;
@@ -17,9 +16,7 @@ namespace Tests
 
 		public ProgressBoxTests()
 		{
-			// A logger that was never connected logs nothing.
-			CLogger logger = (CLogger)FormatterServices.GetUninitializedObject(typeof(CLogger));
-			box = new CProgressBox(logger, list, status);
+			box = new CProgressBox(Loggers.Unconnected(), list, status);
 		}
 
 		private string Cell(int row, int column)

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
 using System.Windows.Forms;
@@ -211,7 +212,7 @@ namespace Tests
 	{
 		private static void Click(CMainForm form, string menuItem)
 		{
-			((MenuItem)typeof(CMainForm).GetField(menuItem, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(form)).PerformClick();
+			((MenuItem)typeof(CMainForm).GetField(menuItem, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form)).PerformClick();
 		}
 
 		[Fact]
@@ -240,9 +241,8 @@ namespace Tests
 			using (CMainForm form = new CMainForm())
 			using (Driver.MessageBoxes boxes = new Driver.MessageBoxes())
 			{
-				CLogger logger = (CLogger)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(CLogger));
-				CProgressBox progress = new CProgressBox(logger, (ListView)form.Controls.Find("reportList", true)[0], new Label());
-				typeof(CMainForm).GetField("m_progForm", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(form, progress);
+				CProgressBox progress = new CProgressBox(Loggers.Unconnected(), (ListView)form.Controls.Find("reportList", true)[0], new Label());
+				typeof(CMainForm).GetField("m_progForm", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, progress);
 				progress.AddItem("Binding LUNs", "", "10:00:00", "50%");
 				Click(form, "menuExit");
 				Assert.Equal(new[] { "There are tasks in progress. See the progress report for details." }, boxes.Texts);

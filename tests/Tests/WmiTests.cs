@@ -3,7 +3,6 @@ using System.Linq;
 using System.Management;
 using System.Net;
 using System.Reflection;
-using System.Runtime.Serialization;
 using System.Security.Principal;
 using System.Windows.Forms;
 using IxmeZo.Utility.StorageUtility.StorageInitializer;
@@ -22,8 +21,7 @@ namespace Tests
 
 		public WmiTests()
 		{
-			CLogger logger = (CLogger)FormatterServices.GetUninitializedObject(typeof(CLogger));
-			CProgressBox progress = new CProgressBox(logger, list, new Label());
+			CProgressBox progress = new CProgressBox(Loggers.Unconnected(), list, new Label());
 			progress.AddItem("", "", "", "");
 			thread = new ThreadInitializeStorage(null, "localhost", 0, progress, new NetworkCredential("administrator", "secret"));
 		}
