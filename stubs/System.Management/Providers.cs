@@ -139,9 +139,10 @@ namespace System.Management
 					program = end < 0 ? imagePath : imagePath.Substring(0, end);
 					arguments = end < 0 ? "" : imagePath.Substring(end + 1);
 				}
+				bool hasProgram = File.Exists(program);
 				key.DeleteValue("ProcessId", false);
-				key.SetValue("State", File.Exists(program) ? "Start Pending" : "Running");
-				if (File.Exists(program))
+				key.SetValue("State", hasProgram ? "Start Pending" : "Running");
+				if (hasProgram)
 					key.SetValue("ProcessId", Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false }).Id);
 			}
 			return 0;
