@@ -182,8 +182,11 @@ namespace Tests
 		{
 			string log = Path.GetTempFileName();
 			Environment.SetEnvironmentVariable("SHUTDOWN_LOG", log);
-			// The reboot command found first on PATH is the stand-in built beside the tests.
-			Environment.SetEnvironmentVariable("PATH", AppDomain.CurrentDomain.BaseDirectory + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+			// As the README starts the dialog: the repository's stand-in first on PATH, and no
+			// shutdown.exe in the working directory.
+			string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/Shutdown"));
+			Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+			Environment.CurrentDirectory = Path.GetTempPath();
 			Write(IxmeZoKey + @"\MAN", "ReferenceFileType", 0);
 			Open();
 			Find<RadioButton>(form, "refRadioButton2").Checked = true;
