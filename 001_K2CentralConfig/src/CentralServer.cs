@@ -152,12 +152,12 @@ namespace K2CentralConfig
 			try
 			{
 				string GVKeyName = IxmeZoKey+@"\Streaming";
-				Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(GVKeyName, true);
-				// The Streaming key is never created here. If it is absent, nothing is written and
-				// the method still returns true.
+				// The Streaming key is created when it is missing, so the port is always stored.
+				Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(GVKeyName);
 				if( key != null )
 				{
 					key.SetValue("FtpPort", portNum);
+					key.Close();
 				}
 			}
 			catch(Exception ex)
@@ -181,6 +181,7 @@ namespace K2CentralConfig
 					// Convert.ToInt32 accepts numeric or numeric-string values. When the key or
 					// value is absent, the port stays at 21.
 					portNum = Convert.ToInt32( key.GetValue("FtpPort", portNum) );
+					key.Close();
 				}
 			}
 			catch(Exception ex)
@@ -223,6 +224,7 @@ namespace K2CentralConfig
 						else if( "FtpPassword" == entry )
 							key.DeleteValue("FtpPassword", false);
 					}
+					key.Close();
 				}
 
 				string GVTransferKeyName = IxmeZoKey+@"\Transfers\Transfer Queue";
@@ -230,7 +232,10 @@ namespace K2CentralConfig
 				// Windows matches registry value names without regard to case, so this removes the
 				// RESOURCECOUNT value written by SetFtpStreamCount.
 				if( key2 != null )
+				{
 					key2.DeleteValue("resourcecount", false);
+					key2.Close();
+				}
 			}
 			catch(Exception ex)
 			{

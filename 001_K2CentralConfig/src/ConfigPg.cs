@@ -431,6 +431,9 @@ namespace K2CentralConfig
 
 		private void applyBtn_Click(object sender, System.EventArgs e)
 		{
+			// Enter clicks OK without leaving a text box, so the boxes' checks run here as well.
+			socketTimeout_Leave(sender, e);
+			m_ftpPortNum_Leave(sender, e);
 			// The form closes unless the user cancelled a restart prompt.
 			if (ApplyChanges())
 			{
@@ -440,8 +443,8 @@ namespace K2CentralConfig
 
 		private bool ApplyChanges()
 		{
-			// Only port and socket timeout changes need the FTP service restarted. Non-numeric
-			// text throws here; the Leave handlers normally restore the stored value first.
+			// Only port and socket timeout changes need the FTP service restarted. The Leave
+			// handlers, also run by OK, have already replaced invalid text with the stored value.
 			bool bRestartFtpService = (Convert.ToInt32(m_ftpPortNum.Text) != ftpPortRegistry) ||
 									  (int.Parse(socketTimeout.Text) != socketTimeoutRegistry);
 			// A reboot is needed only when reference movie generation switches between off (0) and
@@ -451,7 +454,7 @@ namespace K2CentralConfig
 						   ((referenceFileFormatRegistry > 0) && (refRadioButton1.Checked));
 
 			// The reboot prompt takes precedence. If a reboot is needed but declined, the FTP
-			// restart is not offered either.
+			// restart is neither offered nor done.
 			if (bReboot)
 			{
 				DialogResult result = MessageBox.Show(
@@ -468,6 +471,7 @@ namespace K2CentralConfig
 				if (DialogResult.No == result)
 				{
 					bReboot = false;
+					bRestartFtpService = false;
 				}
 			}
 			else if (bRestartFtpService)
@@ -618,8 +622,9 @@ namespace K2CentralConfig
 		/// <returns>The WMI instance for the service</returns>
 		private ManagementObject GetServiceInstance(string service)
 		{
-			ManagementClass managementClass = new ManagementClass(new ManagementPath("Win32_Service"));
-			foreach (ManagementObject managementObject in managementClass.GetInstances())
+			using (ManagementClass managementClass = new ManagementClass(new ManagementPath("Win32_Service")))
+			using (ManagementObjectCollection instances = managementClass.GetInstances())
+			foreach (ManagementObject managementObject in instances)
 			{
 				// Enumerates every Win32_Service instance and matches Name case-insensitively.
 				// Returns null if there is no match.
@@ -627,6 +632,7 @@ namespace K2CentralConfig
 				{
 					return managementObject;
 				}
+				managementObject.Dispose();
 			}
 			return null;
 		}
@@ -726,10 +732,10 @@ namespace K2CentralConfig
 		{
 			try
 			{
-				// Non-numeric text is replaced with the last stored timeout.
+				// Non-numeric or out-of-range text is replaced with the last stored timeout.
 				Convert.ToInt32(socketTimeout.Text);
 			}
-			catch (System.FormatException)
+			catch (Exception)
 			{
 				MessageBox.Show("The socket timeout value is invalid", "Error", 
 					MessageBoxButtons.OK, 
@@ -749,10 +755,10 @@ namespace K2CentralConfig
 		{
 			try
 			{
-				// Only non-numeric text is rejected; it is reset to the last stored port.
+				// Non-numeric or out-of-range text is rejected; it is reset to the last stored port.
 				int.Parse(m_ftpPortNum.Text);
 			}
-			catch(System.FormatException)
+			catch(Exception)
 			{
 				MessageBox.Show("FTP port is not a valid number", "Error", 
 					MessageBoxButtons.OK, 

@@ -95,13 +95,16 @@ namespace Tests
 			Write(FtpdKey, "FtpSocketTimeoutSec", 90);
 			Open();
 			TextBox timeout = Find<TextBox>(form, "socketTimeout");
-			timeout.Text = "abc";
-			using (MessageBoxes boxes = new MessageBoxes())
+			foreach (string invalid in new[] { "abc", "99999999999" })
 			{
-				Raise(timeout, "OnLeave");
-				Assert.Equal(new[] { "The socket timeout value is invalid" }, boxes.Texts);
+				timeout.Text = invalid;
+				using (MessageBoxes boxes = new MessageBoxes())
+				{
+					Raise(timeout, "OnLeave");
+					Assert.Equal(new[] { "The socket timeout value is invalid" }, boxes.Texts);
+				}
+				Assert.Equal("90", timeout.Text);
 			}
-			Assert.Equal("90", timeout.Text);
 
 			timeout.Text = "120";
 			using (MessageBoxes boxes = new MessageBoxes(DialogResult.No))
@@ -113,33 +116,42 @@ namespace Tests
 		}
 
 		[Fact]
-		public void TheFtpPortIsEditableAfterOverrideAndStoredWhereTheStreamingKeyExists()
+		public void OkWithoutLeavingAnInvalidTimeoutWarnsAndKeepsTheStoredOne()
 		{
-			Write(StreamingKey, "MaxConnections", 14);
+			Write(FtpdKey, "FtpSocketTimeoutSec", 90);
+			Open();
+			Find<TextBox>(form, "socketTimeout").Text = "abc";
+			using (MessageBoxes boxes = new MessageBoxes())
+			{
+				Find<Button>(form, "applyBtn").PerformClick();
+				Assert.Equal(new[] { "The socket timeout value is invalid" }, boxes.Texts);
+			}
+			Assert.Equal(90, Read(FtpdKey, "FtpSocketTimeoutSec"));
+		}
+
+		[Fact]
+		public void TheFtpPortIsEditableAfterOverrideAndStored()
+		{
 			Open();
 			TextBox port = Find<TextBox>(form, "m_ftpPortNum");
 			Assert.False(port.Enabled);
 			Find<Button>(form, "m_override").PerformClick();
 			Assert.True(port.Enabled);
 
-			port.Text = "x21";
-			using (MessageBoxes boxes = new MessageBoxes())
+			foreach (string invalid in new[] { "x21", "99999999999" })
 			{
-				Raise(port, "OnLeave");
-				Assert.Equal(new[] { "FTP port is not a valid number" }, boxes.Texts);
+				port.Text = invalid;
+				using (MessageBoxes boxes = new MessageBoxes())
+				{
+					Raise(port, "OnLeave");
+					Assert.Equal(new[] { "FTP port is not a valid number" }, boxes.Texts);
+				}
+				Assert.Equal("21", port.Text);
 			}
-			Assert.Equal("21", port.Text);
 
 			port.Text = "2121";
 			ClickOk(DialogResult.No);
 			Assert.Equal(2121, Read(StreamingKey, "FtpPort"));
-		}
-
-		[Fact]
-		public void TheFtpPortIsNotStoredWithoutTheStreamingKey()
-		{
-			Assert.True(CentralServer.SetFtpPort(2121));
-			Assert.Null(Read(StreamingKey, "FtpPort"));
 		}
 
 		[Fact]
@@ -175,6 +187,24 @@ namespace Tests
 			}
 			Assert.Equal(120, Read(FtpdKey, "FtpSocketTimeoutSec"));
 			Assert.Equal("Running", Read(FtpdKey, "State"));
+		}
+
+		[Fact]
+		public void ADeclinedRebootAlsoLeavesTheFtpServiceAlone()
+		{
+			Write(FtpdKey, "ImagePath", @"C:\Program Files\ftpd.exe");
+			Write(FtpdKey, "State", "Stopped");
+			Write(IxmeZoKey + @"\MAN", "ReferenceFileType", 0);
+			Open();
+			Find<RadioButton>(form, "refRadioButton2").Checked = true;
+			Find<TextBox>(form, "socketTimeout").Text = "120";
+			using (MessageBoxes boxes = new MessageBoxes(DialogResult.No))
+			{
+				Find<Button>(form, "applyBtn").PerformClick();
+				Assert.Equal(new[] { "K2 Central system needs to be restarted" }, boxes.Captions);
+			}
+			Assert.Equal(120, Read(FtpdKey, "FtpSocketTimeoutSec"));
+			Assert.Equal("Stopped", Read(FtpdKey, "State"));
 		}
 
 		[Fact]
