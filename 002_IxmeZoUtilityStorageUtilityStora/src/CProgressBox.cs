@@ -125,6 +125,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageInitializer
 
         public bool removeItem(string command)
         {
+            bool removed = false;
             if (reportList.InvokeRequired)
             {
                 RemoveItemCallback delegateObj = new RemoveItemCallback(removeItem);
@@ -140,11 +141,12 @@ namespace IxmeZo.Utility.StorageUtility.StorageInitializer
                     if (command == l.Text)
                     {
                         reportList.Items.Remove(l);
+                        removed = true;
                     }
                 }
             }
             SetStatus();
-            return false;
+            return removed;
         }
 
         public void UpdateItem(string command, string comment, string startTime, string progress)
