@@ -152,12 +152,18 @@ namespace K2CentralConfig
 			try
 			{
 				string GVKeyName = IxmeZoKey+@"\Streaming";
-				// The Streaming key is created when it is missing, so the port is always stored.
-				Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(GVKeyName);
+				Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(GVKeyName, true);
+				// The Streaming key is never created here. If it is absent, nothing is written and
+				// the method returns false.
 				if( key != null )
 				{
 					key.SetValue("FtpPort", portNum);
 					key.Close();
+				}
+				else
+				{
+					m_log="Failed to set FTP port: the Streaming key does not exist";
+					return false;
 				}
 			}
 			catch(Exception ex)

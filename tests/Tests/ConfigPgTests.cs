@@ -130,8 +130,9 @@ namespace Tests
 		}
 
 		[Fact]
-		public void TheFtpPortIsEditableAfterOverrideAndStored()
+		public void TheFtpPortIsEditableAfterOverrideAndStoredWhereTheStreamingKeyExists()
 		{
+			Write(StreamingKey, "MaxConnections", 14);
 			Open();
 			TextBox port = Find<TextBox>(form, "m_ftpPortNum");
 			Assert.False(port.Enabled);
@@ -152,6 +153,13 @@ namespace Tests
 			port.Text = "2121";
 			ClickOk(DialogResult.No);
 			Assert.Equal(2121, Read(StreamingKey, "FtpPort"));
+		}
+
+		[Fact]
+		public void TheFtpPortIsNotStoredWithoutTheStreamingKey()
+		{
+			Assert.False(CentralServer.SetFtpPort(2121));
+			Assert.Null(Read(StreamingKey, "FtpPort"));
 		}
 
 		[Fact]
