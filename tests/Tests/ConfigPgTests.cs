@@ -37,6 +37,23 @@ namespace Tests
 				Find<Button>(form, "applyBtn").PerformClick();
 		}
 
+		/// <summary>
+		/// Leaving the box with each invalid text shows the warning and puts back the stored value.
+		/// </summary>
+		private static void LeavingRefuses(TextBox box, string warning, string stored, params string[] invalid)
+		{
+			foreach (string text in invalid)
+			{
+				box.Text = text;
+				using (MessageBoxes boxes = new MessageBoxes())
+				{
+					Raise(box, "OnLeave");
+					Assert.Equal(new[] { warning }, boxes.Texts);
+				}
+				Assert.Equal(stored, box.Text);
+			}
+		}
+
 		[Fact]
 		public void OpenShowsTheStoredSettings()
 		{
@@ -95,16 +112,7 @@ namespace Tests
 			Write(FtpdKey, "FtpSocketTimeoutSec", 90);
 			Open();
 			TextBox timeout = Find<TextBox>(form, "socketTimeout");
-			foreach (string invalid in new[] { "abc", "99999999999" })
-			{
-				timeout.Text = invalid;
-				using (MessageBoxes boxes = new MessageBoxes())
-				{
-					Raise(timeout, "OnLeave");
-					Assert.Equal(new[] { "The socket timeout value is invalid" }, boxes.Texts);
-				}
-				Assert.Equal("90", timeout.Text);
-			}
+			LeavingRefuses(timeout, "The socket timeout value is invalid", "90", "abc", "99999999999");
 
 			timeout.Text = "120";
 			using (MessageBoxes boxes = new MessageBoxes(DialogResult.No))
@@ -139,16 +147,7 @@ namespace Tests
 			Find<Button>(form, "m_override").PerformClick();
 			Assert.True(port.Enabled);
 
-			foreach (string invalid in new[] { "x21", "99999999999" })
-			{
-				port.Text = invalid;
-				using (MessageBoxes boxes = new MessageBoxes())
-				{
-					Raise(port, "OnLeave");
-					Assert.Equal(new[] { "FTP port is not a valid number" }, boxes.Texts);
-				}
-				Assert.Equal("21", port.Text);
-			}
+			LeavingRefuses(port, "FTP port is not a valid number", "21", "x21", "99999999999");
 
 			port.Text = "2121";
 			ClickOk(DialogResult.No);
