@@ -42,10 +42,10 @@ namespace K2CentralConfig
 		/// Holds the message of the most recent failure from any method. Success does not clear it,
 		/// so it is meaningful only right after a call returns false.
 		/// </summary>
-		static private string m_log;
+		static private string m_lastError;
 		static public string LastError
 		{
-			get { return m_log; }
+			get { return m_lastError; }
 		}
 
 		static public bool SetFtpStreamCount(int streamCount)
@@ -68,18 +68,18 @@ namespace K2CentralConfig
 					// survive a change of stream count.
 					if (key.GetValue("QUEUECAPACITY") == null)
 					{
-						key.SetValue("QUEUECAPACITY", (Int32)100, Microsoft.Win32.RegistryValueKind.DWord);
+						key.SetValue("QUEUECAPACITY", 100, Microsoft.Win32.RegistryValueKind.DWord);
 					}
 					if (key.GetValue("TIMEOUT") == null)
 					{
-						key.SetValue("TIMEOUT", (Int32)86400, Microsoft.Win32.RegistryValueKind.DWord);
+						key.SetValue("TIMEOUT", 86400, Microsoft.Win32.RegistryValueKind.DWord);
 					}
 				}
 
 			}
 			catch(Exception ex)
 			{
-				m_log="Failed to set stream count "+ex.Message;
+				m_lastError="Failed to set stream count "+ex.Message;
 				return false;
 			}
 			return true;
@@ -100,7 +100,7 @@ namespace K2CentralConfig
 			}
 			catch(Exception ex)
 			{
-				m_log="Failed to set stream count "+ex.Message;
+				m_lastError="Failed to set stream count "+ex.Message;
 				return false;
 			}
 			return true;
@@ -122,7 +122,7 @@ namespace K2CentralConfig
 			}
 			catch(Exception ex)
 			{
-				m_log="Failed to set FTPd data socket timeout : "+ex.Message;
+				m_lastError="Failed to set FTPd data socket timeout : "+ex.Message;
 				return false;
 			}
 			return true;
@@ -141,7 +141,7 @@ namespace K2CentralConfig
 			}
 			catch(Exception ex)
 			{
-				m_log="Failed to set FTPd data socket timeout : "+ex.Message;
+				m_lastError="Failed to set FTPd data socket timeout : "+ex.Message;
 				return false;
 			}
 			return true;
@@ -162,13 +162,13 @@ namespace K2CentralConfig
 				}
 				else
 				{
-					m_log="Failed to set FTP port: the Streaming key does not exist";
+					m_lastError="Failed to set FTP port: the Streaming key does not exist";
 					return false;
 				}
 			}
 			catch(Exception ex)
 			{
-				m_log="Failed to set FTP port "+ex.Message;
+				m_lastError="Failed to set FTP port "+ex.Message;
 				return false;
 			}
 
@@ -192,7 +192,7 @@ namespace K2CentralConfig
 			}
 			catch(Exception ex)
 			{
-				m_log="Failed to get FTP port "+ex.Message;
+				m_lastError="Failed to get FTP port "+ex.Message;
 				return false;
 			}
 			return true;
@@ -245,7 +245,7 @@ namespace K2CentralConfig
 			}
 			catch(Exception ex)
 			{
-				m_log="Failed to purge FTP configuration "+ex.Message;
+				m_lastError="Failed to purge FTP configuration "+ex.Message;
 				return false;
 			}
 			return true;
@@ -267,7 +267,7 @@ namespace K2CentralConfig
 			}
 			catch( Exception ex )
 			{
-				m_log="Exception when trying to get FTP overwrite setting from the registry. " + ex.ToString();
+				m_lastError="Exception when trying to get FTP overwrite setting from the registry. " + ex.ToString();
 				return false;
 			}
 			finally
@@ -301,7 +301,7 @@ namespace K2CentralConfig
 			}
 			catch( Exception ex )
 			{
-				m_log= "Exception when trying to get FTP overwrite setting from the registry. " + ex.ToString();
+				m_lastError= "Exception when trying to get FTP overwrite setting from the registry. " + ex.ToString();
 				return false;
 			}
 			finally
@@ -315,7 +315,7 @@ namespace K2CentralConfig
 		public static bool GetMXFExportType(out int exportType)
 		{
 			exportType = 0;
-			int snmpType = 1;	//1 = AAF
+			int smpteType = 1;	//1 = AAF
 			int ardType = 0;
 
 			Microsoft.Win32.RegistryKey key = null;
@@ -326,7 +326,7 @@ namespace K2CentralConfig
 				{
 					// The cast needs DWORD values. A value stored as another kind throws
 					// InvalidCastException, and the method then returns false.
-					snmpType = (int)key.GetValue("377M", snmpType);
+					smpteType = (int)key.GetValue("377M", smpteType);
 					ardType = (int)key.GetValue("ARD", ardType);
 				}
 
@@ -339,7 +339,7 @@ namespace K2CentralConfig
 				}
 				else
 				{
-					if (snmpType == 0)
+					if (smpteType == 0)
 					{
 						exportType = 1;
 					}
@@ -351,7 +351,7 @@ namespace K2CentralConfig
 			}
 			catch( Exception ex )
 			{
-				m_log="Exception when trying to get MXF export type from the registry. " + ex.ToString();
+				m_lastError="Exception when trying to get MXF export type from the registry. " + ex.ToString();
 				return false;
 			}
 			finally
@@ -373,11 +373,11 @@ namespace K2CentralConfig
 				return false;
 			}
 
-			uint snmpType;
+			uint smpteType;
 			if( exportType == 0 )
-				snmpType = 1;	//AAF
+				smpteType = 1;	//AAF
 			else
-				snmpType = 0;	//XML
+				smpteType = 0;	//XML
 
 			uint ardType = (uint)(exportType == 2 ? 1 : 0);
 
@@ -390,12 +390,12 @@ namespace K2CentralConfig
 					key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey (IxmeZoKey+@"\Streaming\MXF");
 				}
 
-				key.SetValue("377M", snmpType, Microsoft.Win32.RegistryValueKind.DWord);
+				key.SetValue("377M", smpteType, Microsoft.Win32.RegistryValueKind.DWord);
 				key.SetValue("ARD", ardType, Microsoft.Win32.RegistryValueKind.DWord);
 			}
 			catch( Exception ex )
 			{
-				m_log="Exception when trying to set MXF export type in the registry. " + ex.ToString();
+				m_lastError="Exception when trying to set MXF export type in the registry. " + ex.ToString();
 				return false;
 			}
 			finally
@@ -419,7 +419,7 @@ namespace K2CentralConfig
 			}
 			catch( Exception ex )
 			{
-				m_log="Exception when trying to get reference type from the registry. " + ex.ToString();
+				m_lastError="Exception when trying to get reference type from the registry. " + ex.ToString();
 				return false;
 			}
 			finally
@@ -451,7 +451,7 @@ namespace K2CentralConfig
 			}
 			catch( Exception ex )
 			{
-				m_log="Exception when trying to set reference type in the registry. " + ex.ToString();
+				m_lastError="Exception when trying to set reference type in the registry. " + ex.ToString();
 				return false;
 			}
 			finally

@@ -654,15 +654,15 @@ namespace K2CentralConfig
 					return;
 				}
 				ManagementBaseObject methodParameters = managementObject.GetMethodParameters("StopService");
-				ManagementBaseObject managementBaseObject = managementObject.InvokeMethod("StopService", methodParameters, null);
+				ManagementBaseObject outParameters = managementObject.InvokeMethod("StopService", methodParameters, null);
 				// A ReturnValue of 0 means success; any other code goes into the exception text.
-				uint num = Convert.ToUInt32(managementBaseObject.Properties["ReturnValue"].Value);
-				if (num != 0)
+				uint returnValue = Convert.ToUInt32(outParameters.Properties["ReturnValue"].Value);
+				if (returnValue != 0)
 				{
 					throw new Exception(String.Format(
 							"Unable to stop service \"{0}\".  Return value: {1}.",
 							service,
-							num));
+							returnValue));
 				}
 			}
 			// Polls up to 60 times at 500 ms, about 30 seconds, before giving up. The instance is
@@ -699,15 +699,15 @@ namespace K2CentralConfig
 				{
 					return;
 				}
-				ManagementBaseObject methodParameters = managementObject.GetMethodParameters("StopService");
-				ManagementBaseObject managementBaseObject = managementObject.InvokeMethod("StartService", methodParameters, null);
-				uint num = Convert.ToUInt32(managementBaseObject.Properties["ReturnValue"].Value);
-				if (num != 0)
+				ManagementBaseObject methodParameters = managementObject.GetMethodParameters("StartService");
+				ManagementBaseObject outParameters = managementObject.InvokeMethod("StartService", methodParameters, null);
+				uint returnValue = Convert.ToUInt32(outParameters.Properties["ReturnValue"].Value);
+				if (returnValue != 0)
 				{
 					throw new Exception(String.Format(
 							"Unable to start service \"{0}\".  Return value: {1}.",
 							service,
-							num));
+							returnValue));
 				}
 			}
 			// Same 30 second polling limit as for stopping.
