@@ -19,7 +19,9 @@ namespace IxmeZo.Utility.StorageUtility.StorageInitializer
 	/// <summary>
 	/// Main window. On load it picks the server, signs in to its storage manager (starting the
 	/// service once if needed) and exits unless the system is K2 Central; the button then runs
-	/// storage initialization on a worker thread.
+	/// storage initialization on a worker thread. Exit codes: 1 for a normal exit or a cancelled
+	/// start-up dialog, 2 for connection, login or system type failures, 4 when an operation failed
+	/// or a reboot was asked for.
 	/// </summary>
 	public class CMainForm : System.Windows.Forms.Form
 	{
@@ -43,11 +45,6 @@ namespace IxmeZo.Utility.StorageUtility.StorageInitializer
 		private CProgressBarForm m_progBarForm = null;
 		private bool m_isStandalone = false;
 		private bool m_isK2Central = false;
-		/// <summary>
-		/// Exit codes used below: 1 for a normal exit or a cancelled start-up dialog, 2 for
-		/// connection, login or system type failures, 4 when an operation failed or a reboot was
-		/// asked for.
-		/// </summary>
 		private int m_K2CentralType = 0;
 
 		private string m_priFsmName = "";
@@ -271,7 +268,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageInitializer
 			bool allowMultipleInstance;
 
 			//check for another instance running
-			string mutexName = System.Windows.Forms.Application.UserAppDataPath.Replace(@"\", "_");;
+			string mutexName = System.Windows.Forms.Application.UserAppDataPath.Replace(@"\", "_");
 			// The mutex is created already owned; if another process holds a mutex of this name,
 			// the out flag is false and this instance quits at once. Backslashes are replaced
 			// because the mutex namespace reserves them.
@@ -522,12 +519,9 @@ namespace IxmeZo.Utility.StorageUtility.StorageInitializer
 			initStorageThread.onInitStorageError += new ThreadInitializeStorage.InitStorageErrorHandler(onInitStorageError);
 		}
 		/// <summary>
-		/// Handles the initialize storage complete event. 
-		/// </summary>
-		private delegate void InitStorageCompleteDelegate();
-		/// <summary>
 		/// These delegates carry worker-thread events onto the UI thread.
 		/// </summary>
+		private delegate void InitStorageCompleteDelegate();
 		private delegate void InitStorageErrorDelegate(string msg);
 		private delegate void InitStorageRebootDelegate(string msg);
 		private void InitStorageError(string msg)
@@ -589,6 +583,9 @@ namespace IxmeZo.Utility.StorageUtility.StorageInitializer
 			InitStorageRebootDelegate deleg = new InitStorageRebootDelegate(InitStorageReboot);
 			Invoke(deleg, new object[] {args.Message});
 		}
+		/// <summary>
+		/// Handles the initialize storage complete event.
+		/// </summary>
 		private void InitializeStorageComplete()
 		{
 			statusBar.Text = "Initialize Storage operation complete.";
