@@ -134,7 +134,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageInitializer
             else
             {
                 System.Windows.Forms.ListViewItem l;
-                System.Collections.IEnumerator myEnumerator = (System.Collections.IEnumerator)reportList.Items.GetEnumerator();
+                System.Collections.IEnumerator myEnumerator = reportList.Items.GetEnumerator();
                 while (myEnumerator.MoveNext())
                 {
                     l = (System.Windows.Forms.ListViewItem)myEnumerator.Current;
@@ -160,7 +160,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageInitializer
             else
             {
                 System.Windows.Forms.ListViewItem l;
-                System.Collections.IEnumerator myEnumerator = (System.Collections.IEnumerator)reportList.Items.GetEnumerator();
+                System.Collections.IEnumerator myEnumerator = reportList.Items.GetEnumerator();
                 while (myEnumerator.MoveNext())
                 {
                     l = (System.Windows.Forms.ListViewItem)myEnumerator.Current;
@@ -192,7 +192,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageInitializer
             else
             {
                 System.Windows.Forms.ListViewItem l;
-                System.Collections.IEnumerator myEnumerator = (System.Collections.IEnumerator)reportList.Items.GetEnumerator();
+                System.Collections.IEnumerator myEnumerator = reportList.Items.GetEnumerator();
                 while (myEnumerator.MoveNext())
                 {
                     l = (System.Windows.Forms.ListViewItem)myEnumerator.Current;
@@ -236,7 +236,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageInitializer
             else
             {
                 System.Windows.Forms.ListViewItem l;
-                System.Collections.IEnumerator myEnumerator = (System.Collections.IEnumerator)reportList.Items.GetEnumerator();
+                System.Collections.IEnumerator myEnumerator = reportList.Items.GetEnumerator();
                 while (myEnumerator.MoveNext())
                 {
                     l = (System.Windows.Forms.ListViewItem)myEnumerator.Current;
@@ -283,7 +283,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageInitializer
                 // first match are aborted.
                 bool found_entry = false;
                 System.Windows.Forms.ListViewItem l;
-                System.Collections.IEnumerator myEnumerator = (System.Collections.IEnumerator)reportList.Items.GetEnumerator();
+                System.Collections.IEnumerator myEnumerator = reportList.Items.GetEnumerator();
                 while (myEnumerator.MoveNext())
                 {
                     l = (System.Windows.Forms.ListViewItem)myEnumerator.Current;
@@ -330,11 +330,11 @@ namespace IxmeZo.Utility.StorageUtility.StorageInitializer
                 System.Windows.Forms.ListViewItem l;
                 System.Windows.Forms.ListViewItem.ListViewSubItem s;
                 bool busy = false;
-                System.Collections.IEnumerator lEnumerator = (System.Collections.IEnumerator)reportList.Items.GetEnumerator();
+                System.Collections.IEnumerator lEnumerator = reportList.Items.GetEnumerator();
                 while (lEnumerator.MoveNext())
                 {
                     l = (System.Windows.Forms.ListViewItem)lEnumerator.Current;
-                    System.Collections.IEnumerator sEnumerator = (System.Collections.IEnumerator)l.SubItems.GetEnumerator();
+                    System.Collections.IEnumerator sEnumerator = l.SubItems.GetEnumerator();
                     while (sEnumerator.MoveNext())
                     {
                         s = (System.Windows.Forms.ListViewItem.ListViewSubItem)sEnumerator.Current;
